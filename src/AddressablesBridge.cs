@@ -49,7 +49,7 @@ internal static class AddressablesBridge
 
     private sealed class Provider : ResourceProviderBase
     {
-        public Provider() => m_ProviderId = ProviderId;
+        public Provider() => m_ProviderId = AddressablesBridge.ProviderId;
 
         public override void Provide(ProvideHandle provideHandle)
         {
