@@ -20,7 +20,9 @@ public class RuleTests
 {
     private static Sprite Blank(string name)
     {
-        return Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0, 0, 4, 4), new Vector2(0f, 0f), 32f, 0, SpriteMeshType.FullRect).Named(name);
+        Sprite s = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0, 0, 4, 4), new Vector2(0f, 0f), 32f, 0, SpriteMeshType.FullRect);
+        s.name = name;
+        return s;
     }
 
     private static void Near(float x, float y, Vector2 actual)
@@ -181,9 +183,4 @@ public class RuleTests
         }
         finally { Plugin.ExtraEffects.Value = true; }
     }
-}
-
-internal static class SpriteNaming
-{
-    public static Sprite Named(this Sprite s, string name) { s.name = name; return s; }
 }
