@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.AddressableAssets.ResourceLocators;
@@ -84,18 +83,18 @@ internal static class AddressablesBridge
         /// Built once per Locator with one location list per stage; ToDictionary throws if two
         /// stages share an AssetKey.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.IList<IResourceLocation>> _locations =
+        private readonly Dictionary<string, IList<IResourceLocation>> _locations =
             SkullDef.Stages.ToDictionary(
                 s => s.AssetKey,
-                s => (System.Collections.Generic.IList<IResourceLocation>)new System.Collections.Generic.List<IResourceLocation>
+                s => (IList<IResourceLocation>)new List<IResourceLocation>
                 {
                     new ResourceLocationBase(s.AssetKey, s.AssetKey, ProviderId, typeof(GameObject))
                 });
 
         public string LocatorId => "RareKnightBELBENOR.Locator";
-        public System.Collections.Generic.IEnumerable<object> Keys => _locations.Keys.Cast<object>();
+        public IEnumerable<object> Keys => _locations.Keys.Cast<object>();
 
-        public bool Locate(object key, Type type, out System.Collections.Generic.IList<IResourceLocation> locations)
+        public bool Locate(object key, Type type, out IList<IResourceLocation> locations)
         {
             // Only string keys resolve, and only when the request is for GameObject, object or no
             // type; anything else returns false so other locators can answer.

@@ -7,7 +7,6 @@
  * FxCues.For, because both read tables that start empty.
  */
 using System;
-using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -321,7 +320,7 @@ internal static class FxCues
             if (line.Length == 0 || line[0] == '#') continue;
             // A null separator with RemoveEmptyEntries splits on any whitespace, so runs of spaces
             // or tabs count as one gap.
-            var t = line.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
+            var t = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             // Lines with fewer than 11 fields are dropped without a warning.
             if (t.Length < 11) continue;
             FxCue c;
@@ -333,7 +332,7 @@ internal static class FxCues
                     ModAssets.ParseFloat(t[6]), ModAssets.ParseFloat(t[7]), ModAssets.ParseFloat(t[8]), ModAssets.ParseFloat(t[9]),
                     t[10] == "1");
             }
-            catch (System.FormatException)
+            catch (FormatException)
             {
                 Plugin.Log.LogWarning("fx_cues.txt: skipped bad line: " + line);
                 continue;

@@ -11,7 +11,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace RareKnightBELBENOR

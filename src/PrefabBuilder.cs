@@ -17,7 +17,6 @@ using Characters.Gear;
 using Characters.Gear.Weapons;
 using GameResources;
 using Level;
-using Characters.Operations;
 using HarmonyLib;
 using UnityEngine;
 
