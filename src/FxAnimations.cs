@@ -53,7 +53,7 @@ internal static class FxLibrary
             string name = null;
             // Per-animation settings that hold for every f line until the next fx line replaces
             // them.
-            float ox = 0f, oy = 0f, scale = 32f;
+            float pivotX = 0f, pivotY = 0f, ppu = 32f;
             var frames = new List<Sprite>();
             var ends = new List<float>();
             float total = 0f;
@@ -77,7 +77,7 @@ internal static class FxLibrary
                 if (t.Length < 2) continue;
                 // Closing the previous animation before starting fresh lists keeps frames of one
                 // animation from leaking into the next.
-                if (t[0] == "fx") { Flush(); name = t[1]; ox = ModAssets.ParseFloat(t[2]); oy = ModAssets.ParseFloat(t[3]); scale = ModAssets.ParseFloat(t[4]);
+                if (t[0] == "fx") { Flush(); name = t[1]; pivotX = ModAssets.ParseFloat(t[2]); pivotY = ModAssets.ParseFloat(t[3]); ppu = ModAssets.ParseFloat(t[4]);
                                     frames = new List<Sprite>(); ends = new List<float>(); total = 0f; }
                 else if (t[0] == "f" && name != null)
                 {
@@ -85,7 +85,7 @@ internal static class FxLibrary
                     // The pivot is given in pixels and divided by the frame size: pivot 16,8 on a
                     // 32x16 frame becomes (0.5, 0.5).
                     frames.Add(ModAssets.MakeSprite(tex, ModAssets.ParseInt(t[1]), ModAssets.ParseInt(t[2]), fw, fh,
-                        new Vector2(ox / fw, oy / fh), scale,
+                        new Vector2(pivotX / fw, pivotY / fh), ppu,
                         "KJBfx" + s.Stage + "_" + name + "_" + frames.Count));
                     // The last field is this frame's duration; the running total becomes its end
                     // time.
