@@ -173,7 +173,7 @@ namespace RareKnightBELBENOR
             if (stage < 2) return;
             bool legendary = stage >= 3;
             Transform root = go.transform;
-            int fixedBoxes = 0;
+            int extendedBoxes = 0;
 
             foreach (BoxCollider2D box in go.GetComponentsInChildren<BoxCollider2D>(true))
             {
@@ -182,26 +182,26 @@ namespace RareKnightBELBENOR
                     case "AtkCCollider":
                         // The arguments are the target rectangle x0, x1, y0, y1 in the skull
                         // root's local space.
-                        fixedBoxes += Span(box, root, 0.2f, legendary ? 7.8f : 5.8f, legendary ? -0.5f : -0.4f, legendary ? 2.8f : 2.3f);
+                        extendedBoxes += Span(box, root, 0.2f, legendary ? 7.8f : 5.8f, legendary ? -0.5f : -0.4f, legendary ? 2.8f : 2.3f);
                         break;
                     case "TriplePierce_Collider":
-                        fixedBoxes += Span(box, root, 0.2f, legendary ? 7f : 5.9f, -0.4f, legendary ? 2.6f : 2.2f);
+                        extendedBoxes += Span(box, root, 0.2f, legendary ? 7f : 5.9f, -0.4f, legendary ? 2.6f : 2.2f);
                         break;
                     case "ThawSlash_Collider":
-                        fixedBoxes += Span(box, root, 0f, legendary ? 6.6f : 5.4f, -0.4f, legendary ? 2.6f : 2.2f);
+                        extendedBoxes += Span(box, root, 0f, legendary ? 6.6f : 5.4f, -0.4f, legendary ? 2.6f : 2.2f);
                         break;
                     case "AtkACollider":
-                        if (legendary) fixedBoxes += Span(box, root, 0.2f, 4.8f, -0.2f, 1.8f);
+                        if (legendary) extendedBoxes += Span(box, root, 0.2f, 4.8f, -0.2f, 1.8f);
                         break;
                     case "Slash_Front_Collider":
-                        if (legendary) fixedBoxes += Span(box, root, 0.1f, 5.4f, -0.2f, 1.8f);
+                        if (legendary) extendedBoxes += Span(box, root, 0.1f, 5.4f, -0.2f, 1.8f);
                         break;
                     case "JumpAttack_Collider":
-                        if (legendary) fixedBoxes += Span(box, root, -0.4f, 3.6f, -1.9f, 1.4f);
+                        if (legendary) extendedBoxes += Span(box, root, -0.4f, 3.6f, -1.9f, 1.4f);
                         break;
                 }
             }
-            Plugin.Log.LogDebug("Sword-wave reach: " + fixedBoxes + " hitboxes extended for stage " + stage + ".");
+            Plugin.Log.LogDebug("Sword-wave reach: " + extendedBoxes + " hitboxes extended for stage " + stage + ".");
         }
 
         /// <summary>
