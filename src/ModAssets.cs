@@ -135,7 +135,7 @@ namespace RareKnightBELBENOR
             string s = Encoding.UTF8.GetString(LoadBytes(name));
             // Strips a leading byte-order mark (U+FEFF), which GetString keeps, so the first
             // keyword on the first line still matches.
-            return s.Length > 0 && s[0] == 65279 ? s.Substring(1) : s;
+            return s.Length > 0 && s[0] == '\uFEFF' ? s.Substring(1) : s;
         }
 
         private static byte[] LoadBytes(string name)
