@@ -20,9 +20,7 @@ public class RuleTests
 {
     private static Sprite Blank(string name)
     {
-        Sprite s = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0, 0, 4, 4), new Vector2(0f, 0f), 32f, 0, SpriteMeshType.FullRect);
-        s.name = name;
-        return s;
+        return ModAssets.MakeSprite(new Texture2D(4, 4, TextureFormat.RGBA32, false), 0, 0, 4, 4, new Vector2(0f, 0f), 32f, name);
     }
 
     private static void Near(float x, float y, Vector2 actual)
